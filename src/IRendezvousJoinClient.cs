@@ -87,6 +87,9 @@ public enum RendezvousConnectionFailureCategory
 
     /// <summary>Process or manager shutdown was reported as terminal.</summary>
     Lifecycle = 10,
+
+    /// <summary>The attempt's service-issued expiry passed before it completed.</summary>
+    Expired = 11,
 }
 
 /// <summary>
@@ -111,6 +114,9 @@ public enum RendezvousConnectionPhase
 
     /// <summary>Terminal state was committed.</summary>
     Complete = 6,
+
+    /// <summary>The attempt's service-issued expiry ended it.</summary>
+    Expired = 7,
 }
 
 /// <summary>
@@ -133,6 +139,9 @@ public enum RendezvousConnectionOutcomeSource
     /// <summary>An external operation dropped the job (UI abandonment, MonoBehaviour
     /// destruction, app not-responding timeout).  The host's mediation slot frees.</summary>
     Lifecycle = 5,
+
+    /// <summary>A local deadline of the punch or direct-connect phase passed.</summary>
+    LocalTimeout = 6,
 }
 
 /// <summary>
@@ -165,4 +174,7 @@ public enum RendezvousConnectionState
 
     /// <summary>The wrapper cleanup removed its outcome/done-connection wiring.</summary>
     Disposed = 8,
+
+    /// <summary>The direct connection failed for a reason other than a timeout.</summary>
+    Failed = 9,
 }

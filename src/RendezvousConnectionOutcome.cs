@@ -45,7 +45,7 @@ namespace DradeFen.Rendezvous.Client
         /// Only a direct connection counts as success, so an outcome that carries a dedicated
         /// fallback is still a failure.
         /// </summary>
-        public bool IsSuccess => Kind == ConnectionOutcomeKind.DirectConnected;
+        public bool IsSuccess => Kind == ConnectionOutcomeKind.Connected;
         public RendezvousConnectionOutcomeSource Source { get; }
         public RendezvousConnectionFailureCategory Category { get; }
         public RendezvousConnectionPhase Phase { get; }

@@ -7,16 +7,6 @@ using DradeFen.Rendezvous.Contracts;
 
 namespace DradeFen.Rendezvous.Client
 {
-    public interface IRendezvousJoinClient
-    {
-        Task<RendezvousClientResult<CreateJoinAttemptResponse>> CreateAsync(CreateJoinAttemptRequest request, CancellationToken cancellationToken = default);
-        Task<RendezvousConnectionStartResult> CreateConnectionAttemptAsync(CreateJoinAttemptRequest request, NetworkEndpoint dedicatedFallback = null, CancellationToken cancellationToken = default);
-        Task<RendezvousClientResult<bool>> CancelAsync(CreateJoinAttemptResponse attempt, CancellationToken cancellationToken = default);
-        Task<RendezvousClientResult<BrowseHostJoinAttemptsResponse>> BrowseForHostAsync(PublishedSession session, int pageSize = 100, string cursor = null, CancellationToken cancellationToken = default);
-        Task<RendezvousClientResult<IReadOnlyList<HostJoinAttempt>>> BrowseAllForHostAsync(PublishedSession session, int maximumPages = 100, CancellationToken cancellationToken = default);
-        Task<RendezvousClientResult<ReportConnectionOutcomeResponse>> ReportOutcomeAsync(CreateJoinAttemptResponse attempt, RendezvousConnectionOutcome outcome, CancellationToken cancellationToken = default);
-    }
-
     /// <summary>
     /// A client for the join-attempt endpoints. Guest calls send the attempt's
     /// ClientPunchCapability header, and host browsing sends the session lease token.
@@ -80,7 +70,7 @@ namespace DradeFen.Rendezvous.Client
             {
                 elapsed.Stop();
                 return RendezvousConnectionStartResult.Completed(RendezvousConnectionOutcome.Create(
-                    ConnectionOutcomeKind.Canceled,
+                    ConnectionOutcomeKind.Cancelled,
                     RendezvousConnectionOutcomeSource.Caller,
                     RendezvousConnectionFailureCategory.Lifecycle,
                     RendezvousConnectionPhase.Authorization,

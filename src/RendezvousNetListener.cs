@@ -82,21 +82,21 @@ public sealed class RendezvousNetListener : INetEventListener
         // Internal Rendezvous subscribers run before the gameplay listener, so attempt state is
         // updated before game code sees the same callback.
         RendezvousPeerConnected?.Invoke(peer);
-        GameplayEvents.OnPeerConnected(peer);
+        ((INetEventListener)GameplayEvents).OnPeerConnected(peer);
     }
 
     /// <inheritdoc/>
     public void OnPeerDisconnected(NetPeer peer, DisconnectInfo disconnectInfo)
     {
         RendezvousPeerDisconnected?.Invoke(peer, disconnectInfo);
-        GameplayEvents.OnPeerDisconnected(peer, disconnectInfo);
+        ((INetEventListener)GameplayEvents).OnPeerDisconnected(peer, disconnectInfo);
     }
 
     /// <inheritdoc/>
     public void OnNetworkError(IPEndPoint endPoint, SocketError socketError)
     {
         RendezvousNetworkError?.Invoke(endPoint, socketError);
-        GameplayEvents.OnNetworkError(endPoint, socketError);
+        ((INetEventListener)GameplayEvents).OnNetworkError(endPoint, socketError);
     }
 
     /// <inheritdoc/>
@@ -106,7 +106,7 @@ public sealed class RendezvousNetListener : INetEventListener
         byte channelNumber,
         DeliveryMethod deliveryMethod)
     {
-        GameplayEvents.OnNetworkReceive(peer, reader, channelNumber, deliveryMethod);
+        ((INetEventListener)GameplayEvents).OnNetworkReceive(peer, reader, channelNumber, deliveryMethod);
     }
 
     /// <inheritdoc/>
@@ -115,7 +115,7 @@ public sealed class RendezvousNetListener : INetEventListener
         NetPacketReader reader,
         UnconnectedMessageType messageType)
     {
-        GameplayEvents.OnNetworkReceiveUnconnected(
+        ((INetEventListener)GameplayEvents).OnNetworkReceiveUnconnected(
             remoteEndPoint,
             reader,
             messageType);
@@ -124,7 +124,7 @@ public sealed class RendezvousNetListener : INetEventListener
     /// <inheritdoc/>
     public void OnNetworkLatencyUpdate(NetPeer peer, int latency)
     {
-        GameplayEvents.OnNetworkLatencyUpdate(peer, latency);
+        ((INetEventListener)GameplayEvents).OnNetworkLatencyUpdate(peer, latency);
     }
 
     /// <inheritdoc/>
@@ -141,7 +141,7 @@ public sealed class RendezvousNetListener : INetEventListener
         // Rendezvous handler.
         if (!isRendezvous)
         {
-            GameplayEvents.OnConnectionRequest(request);
+            ((INetEventListener)GameplayEvents).OnConnectionRequest(request);
             return;
         }
 
@@ -161,18 +161,18 @@ public sealed class RendezvousNetListener : INetEventListener
     /// <inheritdoc/>
     public void OnMessageDelivered(NetPeer peer, object? userData)
     {
-        GameplayEvents.OnMessageDelivered(peer, userData);
+        ((INetEventListener)GameplayEvents).OnMessageDelivered(peer, userData);
     }
 
     /// <inheritdoc/>
     public void OnNtpResponse(LiteNetLib.Utils.NtpPacket packet)
     {
-        GameplayEvents.OnNtpResponse(packet);
+        ((INetEventListener)GameplayEvents).OnNtpResponse(packet);
     }
 
     /// <inheritdoc/>
     public void OnPeerAddressChanged(NetPeer peer, IPEndPoint previousAddress)
     {
-        GameplayEvents.OnPeerAddressChanged(peer, previousAddress);
+        ((INetEventListener)GameplayEvents).OnPeerAddressChanged(peer, previousAddress);
     }
 }

@@ -132,7 +132,7 @@ public sealed class RendezvousSessionBrowserClient : IRendezvousSessionBrowserCl
                 $"&gameId={Escape(request.GameId.Value)}&environmentId={Escape(request.EnvironmentId.Value)}" +
                 $"&protocolVersion={request.ProtocolVersion}{(request.RegionId is null ? string.Empty : "&regionId=" + Escape(request.RegionId.Value.Value))}";
             RendezvousClientResult<HttpResponseMessage> opened = await _transport
-                .SendStreamAsync(() =>
+                .OpenStreamAsync(() =>
                 {
                     HttpRequestMessage message = new(HttpMethod.Get, query) { Headers = { Accept = { new("text/event-stream") } } };
                     // TryAddWithoutValidation lets the cursor go out as given, resuming the stream
