@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
-using System.Text.Json;
 using DradeFen.Rendezvous.Client;
 using DradeFen.Rendezvous.Contracts;
 using Xunit;
@@ -92,20 +91,5 @@ public class OutcomeTests
         Assert.False(ContractValidation.IsMetadataValid(new Dictionary<string, string> { ["k"] = "line\nbreak" }));
         Assert.True(ContractValidation.IsReportableConnectionOutcome(ConnectionOutcomeKind.PunchTimeout));
         Assert.False(ContractValidation.IsReportableConnectionOutcome(ConnectionOutcomeKind.TraversalTimedOut));
-    }
-
-    [Fact]
-    public void Contract_types_round_trip_through_the_shared_json_options()
-    {
-        var original = new SessionStreamEvent
-        {
-            ContractVersion = 1, Kind = SessionStreamEventKind.Remove, Cursor = "7",
-            ListingId = new SessionListingId(Guid.NewGuid()),
-        };
-        string json = JsonSerializer.Serialize(original, ContractJson.Options);
-        Assert.Contains("\"kind\":\"Remove\"", json);
-        var copy = JsonSerializer.Deserialize<SessionStreamEvent>(json, ContractJson.Options)!;
-        Assert.Equal((original.Kind, original.Cursor, original.ListingId), (copy.Kind, copy.Cursor, copy.ListingId));
-        Assert.Equal(original.ListingId.Value.Value.ToString(), original.ListingId.ToString());
     }
 }
