@@ -1,5 +1,5 @@
-// Stand-in for the Rendezvous service, for tests, the example and local tries: the HTTP API of
-// ../../shared/CONTRACT.md with its state in memory, and the NAT mediator in the same process. It
+// Stand-in for the Rendezvous service, for tests, the example and local tries: the HTTP API the
+// library's clients call, with its state in memory, and the NAT mediator in the same process. It
 // is not the real service: no persistence, one publisher credential, loopback only.
 using System;
 using System.Buffers.Text;
