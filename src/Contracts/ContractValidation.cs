@@ -8,9 +8,7 @@ namespace DradeFen.Rendezvous.Contracts;
 /// <summary>The bounds that the client and the service both check.</summary>
 public static class ContractValidation
 {
-    /// <summary>The largest session the contract admits.</summary>
-    public const int MaximumPlayers = 1024;
-
+    private const int MaximumPlayers = 1024;
     private const int SecretLength = 43;
     private const int MaximumCursorLength = 256;
     private const int MaximumTextLength = 64;
