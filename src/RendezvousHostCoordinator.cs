@@ -385,9 +385,14 @@ public sealed class RendezvousHostCoordinator : IDisposable
             return;
         }
         // The joiner can reach the host before the host sees the introduction, so the request is
-        // held instead of rejected. A newer request for the same attempt replaces the held one.
+        // held instead of rejected. A newer request for the same attempt replaces the held one,
+        // which is rejected so the manager does not keep it pending.
         if (attempt.State == RendezvousConnectionState.Punching)
         {
+            if (_deferredRequests.TryGetValue(directRequest.AttemptId, out var replaced))
+            {
+                replaced.Request.RejectForce();
+            }
             _deferredRequests[directRequest.AttemptId] = new(request, directRequest.ConnectionTicket);
             return;
         }

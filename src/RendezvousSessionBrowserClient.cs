@@ -229,7 +229,10 @@ public sealed class RendezvousSessionBrowserClient : IRendezvousSessionBrowserCl
             else if (line.StartsWith("data: ", StringComparison.Ordinal)) data = line[6..];
         }
 
-        SessionStreamEvent? item = data is null ? null : JsonSerializer.Deserialize<SessionStreamEvent>(data, ContractJson.Options);
+        SessionStreamEvent? item;
+        // A data field that is not a valid event body is an invalid envelope, not an interruption.
+        try { item = data is null ? null : JsonSerializer.Deserialize<SessionStreamEvent>(data, ContractJson.Options); }
+        catch (JsonException) { item = null; }
         // The id line must equal the payload cursor and the event line must match the payload
         // kind, so the envelope and body cannot disagree.
         return item is null || !string.Equals(item.Cursor, id, StringComparison.Ordinal) || !string.Equals(eventName, EventName(item.Kind), StringComparison.Ordinal) || !IsValidShape(item)
