@@ -1,4 +1,3 @@
-using DradeFen.Rendezvous.Contracts;
 using System;
 
 namespace DradeFen.Rendezvous.Client;

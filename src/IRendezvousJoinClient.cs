@@ -1,5 +1,4 @@
 using DradeFen.Rendezvous.Contracts;
-using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

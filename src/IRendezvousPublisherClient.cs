@@ -1,14 +1,6 @@
 using DradeFen.Rendezvous.Contracts;
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using LiteNetLib;
-using LiteNetLib.Utils;
 
 namespace DradeFen.Rendezvous.Client;
 

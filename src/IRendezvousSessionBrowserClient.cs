@@ -18,10 +18,9 @@ public interface IRendezvousSessionBrowserClient
     /// <summary>
     /// Performs one bounded page of session-browse work.
     /// </summary>
-    System.Threading.Tasks.Task<
-        RendezvousClientResult<BrowseSessionsResponse>>
-    BrowseAsync(BrowseSessionsRequest request,
-                CancellationToken cancellationToken = default);
+    Task<RendezvousClientResult<BrowseSessionsResponse>>
+        BrowseAsync(BrowseSessionsRequest request,
+                    CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Drives <see cref="BrowseAsync"/> to termination and returns the full

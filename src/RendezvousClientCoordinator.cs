@@ -432,7 +432,7 @@ namespace DradeFen.Rendezvous.Client
     {
         /// <summary>Creates event data with a typed outcome for a terminal connection state.</summary>
         [Obsolete("Completion events now expose a typed Outcome. Construct these arguments only for legacy test doubles.")]
-        public RendezvousConnectionCompletedEventArgs(RendezvousConnectionState state, LiteNetLib.NetPeer? peer)
+        public RendezvousConnectionCompletedEventArgs(RendezvousConnectionState state, NetPeer? peer)
             : this(state, RendezvousCompletionInvariant.FromLegacy(state, peer))
         {
         }
@@ -452,14 +452,14 @@ namespace DradeFen.Rendezvous.Client
         /// <summary>Typed outcome with connected-peer ownership.</summary>
         public RendezvousConnectionOutcome Outcome { get; }
         /// <summary>Connected peer projection or <see langword="null"/>.</summary>
-        public LiteNetLib.NetPeer? Peer => Outcome.Peer;
+        public NetPeer? Peer => Outcome.Peer;
     }
 
     internal static class RendezvousCompletionInvariant
     {
         internal static RendezvousConnectionOutcome FromLegacy(
             RendezvousConnectionState state,
-            LiteNetLib.NetPeer? peer)
+            NetPeer? peer)
         {
             switch (state)
             {

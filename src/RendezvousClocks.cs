@@ -1,6 +1,6 @@
 using System;
 using System.Threading;
-using LiteNetLib;
+using System.Threading.Tasks;
 
 namespace DradeFen.Rendezvous.Client;
 
@@ -11,9 +11,9 @@ public interface IRendezvousDelay
     /// Delays for <paramref name="delay"/> or until cancelled.  Implementations
     /// must not advance or require any service-side time.
     /// </summary>
-    System.Threading.Tasks.Task DelayAsync(
-        System.TimeSpan delay,
-        System.Threading.CancellationToken cancellationToken);
+    Task DelayAsync(
+        TimeSpan delay,
+        CancellationToken cancellationToken);
 }
 
 /// <summary>

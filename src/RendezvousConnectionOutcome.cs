@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 using DradeFen.Rendezvous.Contracts;
 using LiteNetLib;
 

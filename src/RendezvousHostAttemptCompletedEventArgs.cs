@@ -1,5 +1,6 @@
 using System;
 using DradeFen.Rendezvous.Contracts;
+using LiteNetLib;
 
 namespace DradeFen.Rendezvous.Client
 {
@@ -11,7 +12,7 @@ namespace DradeFen.Rendezvous.Client
         public RendezvousHostAttemptCompletedEventArgs(
             JoinAttemptId attemptId,
             RendezvousConnectionState state,
-            LiteNetLib.NetPeer? peer)
+            NetPeer? peer)
             : this(attemptId, state, RendezvousCompletionInvariant.FromLegacy(state, peer))
         {
         }
@@ -38,6 +39,6 @@ namespace DradeFen.Rendezvous.Client
         /// <summary>Typed outcome with accepted-peer ownership.</summary>
         public RendezvousConnectionOutcome Outcome { get; }
         /// <summary>Accepted peer projection or <see langword="null"/>.</summary>
-        public LiteNetLib.NetPeer? Peer => Outcome.Peer;
+        public NetPeer? Peer => Outcome.Peer;
     }
 }

@@ -1,8 +1,3 @@
-using DradeFen.Rendezvous.Contracts;
-using System.Buffers.Binary;
-using LiteNetLib;
-using LiteNetLib.Utils;
-
 namespace DradeFen.Rendezvous.Client;
 
 /// <summary>Host publication modes.</summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -54,7 +55,7 @@ namespace DradeFen.Rendezvous.Client
             // The endpoint is checked here so a bad one throws before any request is made, instead
             // of later inside the outcome constructor.
             if (dedicatedFallback != null && !ContractValidation.IsNetworkEndpointValid(dedicatedFallback)) throw new ArgumentException("The dedicated fallback endpoint is invalid.", nameof(dedicatedFallback));
-            var elapsed = System.Diagnostics.Stopwatch.StartNew();
+            var elapsed = Stopwatch.StartNew();
             try
             {
                 RendezvousClientResult<CreateJoinAttemptResponse> result = await CreateAsync(request, cancellationToken).ConfigureAwait(false);

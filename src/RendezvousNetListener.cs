@@ -1,4 +1,5 @@
 using LiteNetLib;
+using LiteNetLib.Utils;
 using System;
 using System.Net;
 using System.Net.Sockets;
@@ -165,7 +166,7 @@ public sealed class RendezvousNetListener : INetEventListener
     }
 
     /// <inheritdoc/>
-    public void OnNtpResponse(LiteNetLib.Utils.NtpPacket packet)
+    public void OnNtpResponse(NtpPacket packet)
     {
         ((INetEventListener)GameplayEvents).OnNtpResponse(packet);
     }

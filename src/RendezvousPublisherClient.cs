@@ -1,7 +1,6 @@
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using DradeFen.Rendezvous.Contracts;
@@ -134,8 +133,8 @@ namespace DradeFen.Rendezvous.Client
         /// <summary>
         /// Ordinal comparison is fixed on the copy, whatever comparer the caller's dictionary used.
         /// </summary>
-        private static System.Collections.Generic.Dictionary<string, string> CopyMetadata(
-            System.Collections.Generic.Dictionary<string, string> metadata) =>
+        private static Dictionary<string, string> CopyMetadata(
+            Dictionary<string, string> metadata) =>
             new(metadata, StringComparer.Ordinal);
     }
 }
