@@ -73,7 +73,7 @@ namespace DradeFen.Rendezvous.Client
         {
             // None would mean success, and a failure outcome can't carry it.
             if (error == RendezvousErrorCode.None) throw new ArgumentException("A service failure outcome requires an error.", nameof(error));
-            var mapped = error switch
+            var (kind, category, phase) = error switch
             {
                 RendezvousErrorCode.RendezvousUnavailable => (
                     ConnectionOutcomeKind.RendezvousUnavailable,
@@ -109,12 +109,11 @@ namespace DradeFen.Rendezvous.Client
                     RendezvousConnectionFailureCategory.Service,
                     RendezvousConnectionPhase.Authorization)
             };
-            // Item1 to Item3 are the kind, category and phase, in the order of the switch tuples.
             return new RendezvousConnectionOutcome(
-                mapped.Item1,
+                kind,
                 RendezvousConnectionOutcomeSource.RendezvousService,
-                mapped.Item2,
-                mapped.Item3,
+                category,
+                phase,
                 elapsed,
                 error,
                 dedicatedFallback,

@@ -304,13 +304,13 @@ public sealed class RendezvousHostCoordinator : IDisposable
             // Wall-clock expiry is converted to the monotonic elapsed scale once, so later clock
             // changes cannot move deadlines. Example: elapsed 10s, expiry 30s from now gives an
             // attempt deadline of 40s; with a 15s punch timeout the punch deadline is 25s.
-            var remaining = elapsed + (attempt.ExpiresAt - now);
-            var punchDeadline = Min(remaining, elapsed + _options.PunchTimeout);
+            var attemptDeadline = elapsed + (attempt.ExpiresAt - now);
+            var punchDeadline = Min(attemptDeadline, elapsed + _options.PunchTimeout);
             _attempts.Add(attempt.AttemptId, new(
                 CopyAttempt(attempt),
                 new(_options, _clock),
                 elapsed,
-                remaining,
+                attemptDeadline,
                 punchDeadline));
             EnqueueDeadline(new(attempt.AttemptId, RendezvousConnectionState.Punching, punchDeadline));
             _attemptSchedule.Enqueue(attempt.AttemptId);
@@ -423,15 +423,15 @@ public sealed class RendezvousHostCoordinator : IDisposable
     {
         if (_acceptedPeers.TryGetValue(peer, out var attemptId))
         {
-            var outcome = disconnectInfo.Reason == DisconnectReason.Timeout
+            var kind = disconnectInfo.Reason == DisconnectReason.Timeout
                 ? ConnectionOutcomeKind.DirectConnectTimedOut
                 : ConnectionOutcomeKind.DirectConnectFailed;
             CompleteAttempt(
                 attemptId,
-                outcome == ConnectionOutcomeKind.DirectConnectTimedOut
+                kind == ConnectionOutcomeKind.DirectConnectTimedOut
                     ? RendezvousConnectionState.TimedOut
                     : RendezvousConnectionState.Failed,
-                outcome,
+                kind,
                 RendezvousConnectionOutcomeSource.LocalTraversal,
                 RendezvousConnectionFailureCategory.DirectConnection,
                 RendezvousConnectionPhase.DirectConnection);

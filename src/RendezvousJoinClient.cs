@@ -55,27 +55,27 @@ namespace DradeFen.Rendezvous.Client
             // The endpoint is checked here so a bad one throws before any request is made, instead
             // of later inside the outcome constructor.
             if (dedicatedFallback != null && !ContractValidation.IsNetworkEndpointValid(dedicatedFallback)) throw new ArgumentException("The dedicated fallback endpoint is invalid.", nameof(dedicatedFallback));
-            var elapsed = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             try
             {
                 RendezvousClientResult<CreateJoinAttemptResponse> result = await CreateAsync(request, cancellationToken).ConfigureAwait(false);
-                elapsed.Stop();
+                stopwatch.Stop();
                 // A success with a null value is treated as a failure. That path then depends on
                 // Error not being None, or FromServiceError will throw.
                 return result.IsSuccess && result.Value != null
                     ? RendezvousConnectionStartResult.ReadyForTraversal(result.Value)
                     : RendezvousConnectionStartResult.Completed(
-                        RendezvousConnectionOutcome.FromServiceError(result.Error, elapsed.Elapsed, dedicatedFallback));
+                        RendezvousConnectionOutcome.FromServiceError(result.Error, stopwatch.Elapsed, dedicatedFallback));
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                elapsed.Stop();
+                stopwatch.Stop();
                 return RendezvousConnectionStartResult.Completed(RendezvousConnectionOutcome.Create(
                     ConnectionOutcomeKind.Cancelled,
                     RendezvousConnectionOutcomeSource.Caller,
                     RendezvousConnectionFailureCategory.Lifecycle,
                     RendezvousConnectionPhase.Authorization,
-                    elapsed.Elapsed,
+                    stopwatch.Elapsed,
                     dedicatedFallback));
             }
         }
