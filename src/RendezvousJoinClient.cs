@@ -37,8 +37,8 @@ namespace DradeFen.Rendezvous.Client
                 ListingId = request.ListingId,
                 ProtocolVersion = request.ProtocolVersion
             };
-            // A factory is passed rather than a ready request, presumably so each send can build a
-            // fresh message.
+            // A factory is passed rather than a ready request, because a request message can be sent
+            // only once and each retry needs a fresh one.
             return _transport.SendSafeAsync<CreateJoinAttemptResponse>(() =>
                 RendezvousHttpTransport.JsonRequest(HttpMethod.Post, "v1/join-attempts", body), cancellationToken);
         }
@@ -98,9 +98,8 @@ namespace DradeFen.Rendezvous.Client
         {
             if (session == null) throw new ArgumentNullException(nameof(session));
             if (pageSize < 1 || pageSize > 100) throw new ArgumentOutOfRangeException(nameof(pageSize));
-            // The interpolation {1} always writes the literal 1 as the contract version.
             string query = $"v1/sessions/{session.ListingId}/join-attempts" +
-                $"?contractVersion={1}" +
+                $"?contractVersion={RendezvousSessionBrowserClient.CurrentContractVersion}" +
                 $"&pageSize={pageSize}" +
                 (cursor == null ? string.Empty : "&cursor=" + Uri.EscapeDataString(cursor));
             return _transport.SendSafeAsync<BrowseHostJoinAttemptsResponse>(() => HeaderRequest(HttpMethod.Get, query, LeaseTokenHeader, RequireHeaderValue(session.LeaseToken, nameof(session))), cancellationToken);

@@ -14,7 +14,7 @@ namespace DradeFen.Rendezvous.Client;
 /// <summary>Stateless .NET client for the versioned session browser HTTP and SSE contracts.</summary>
 public sealed class RendezvousSessionBrowserClient : IRendezvousSessionBrowserClient
 {
-    private const int CurrentContractVersion = 1;
+    internal const int CurrentContractVersion = 1;
     private const int MaximumSseEventBytes = 32768;
 
     private readonly RendezvousHttpTransport _transport;
